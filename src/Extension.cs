@@ -1,0 +1,254 @@
+using Resto.Front.Api.YandexPaymentPlugin.Properties;
+using Resto.Front.Api.V5;
+using Resto.Front.Api.V5.Data.Orders;
+using System;
+using System.Collections.Generic;
+
+namespace Resto.Front.Api.YandexPaymentPlugin
+{
+    /// <summary>
+    /// Converts front-end orders into the payment service's submission model.
+    /// </summary>
+    public static class Extension
+    {
+        /// <summary>
+        /// Builds the payment request from an order. Each product, combo component and modifier
+        /// becomes one flat entry. Modifiers refer back to their parent through the parent ids. All
+        /// numbers are sent as strings with at most two decimals and a dot separator.
+        /// </summary>
+        public static OrderSubmission ToOrderSubmmission(this IOrder order)
+        {
+            var os = new OrderSubmission();
+            os.currency = Settings.Default.currency;
+            // "#.##" prints zero as an empty string and drops trailing zeros, so a zero discount
+            // is replaced with "0" below; the Replace turns a comma decimal separator from the
+            // current culture into a dot.
+            os.discount = (order.FullSum - order.ResultSum).ToString("#.##").Replace(",", ".");
+            if (string.IsNullOrEmpty(os.discount))
+                os.discount = "0";
+            os.total_price = order.ResultSum.ToString("#.##").Replace(",", ".");
+            os.restaurant_order_id = order.Number.ToString();
+            os.items = new List<OrderItem>();
+            foreach (var item in order.Items)
+            {
+                // Deleted lines are left out, so the item prices sent can differ from the order
+                // totals only through rounding and discounts.
+                if (item.Deleted)
+                {
+                    continue;
+                }
+                if (item is IOrderProductItem)
+                {
+                    var item1 = new OrderItem();
+                    item1.product_id = (item as IOrderProductItem).Product.Id.ToString();
+                    item1.item_id = (item as IOrderProductItem).Id.ToString();
+                    item1.name = (item as IOrderProductItem).Product.Name;
+                    item1.quantity = (item as IOrderProductItem).Amount.ToString("#.##").Replace(",", ".");
+                    decimal price_per_unit = (item as IOrderProductItem).Price;
+                    decimal price_without_discount = (item as IOrderProductItem).Price * (item as IOrderProductItem).Amount;
+                    decimal price_for_customer = (item as IOrderProductItem).ResultSum;
+                    // A null tax percent is sent as -1 rather than being omitted.
+                    decimal vat_percent = (item as IOrderProductItem).TaxPercent ?? -1;
+
+                    item1.price_per_unit = price_per_unit.ToString("#.##").Replace(",", ".");
+                    item1.price_for_customer = price_for_customer.ToString("#.##").Replace(",", ".");
+                    item1.price_without_discount = price_without_discount.ToString("#.##").Replace(",", ".");
+                    item1.vat_percent = vat_percent.ToString("#.##").Replace(",", ".");
+                    // VAT is taken as included in the customer price: amount = percent * price /
+                    // (100 + percent). For example, 20 percent on 120.00 gives 20. When the
+                    // percent is missing, -1 is used, which gives a small negative amount rather
+                    // than zero.
+                    item1.vat_amount = ((vat_percent * price_for_customer) / (100 + vat_percent)).ToString("#.##").Replace(",", ".");
+                    // Discount amount is the list price times amount minus the result sum. For
+                    // example, 2 x 50 with a result sum of 90 gives a discount of 10 and 10
+                    // percent.
+                    item1.discount_amount = (price_without_discount - price_for_customer).ToString("#.##").Replace(",", ".");
+                    // The zero check avoids dividing by zero for free items.
+                    if (price_without_discount != 0)
+                        item1.discount_percent = (((100 * (price_without_discount - price_for_customer)) / price_without_discount)).ToString("#.##").Replace(",", "."); else
+                        item1.discount_percent = "0";
+
+                    os.items.Add(item1);
+                    foreach (var modifier in (item as IOrderProductItem).AssignedModifiers)
+                    {
+                        decimal modifier_price = modifier.Price;
+                        decimal modifierprice_without_discount = modifier.Price * modifier.Amount;
+                        decimal modifierprice_for_customer = modifier.ResultSum;
+                        decimal modifiervat_percent = modifier.TaxPercent ?? -1;
+
+                        var item2 = new OrderItem();
+                        item2.name = modifier.Product.Name;
+                        item2.product_id = modifier.Product.Id.ToString();
+                        item2.item_id = modifier.Id.ToString();
+                        item2.parent_product_id = (item as IOrderProductItem).Product.Id.ToString();
+                        item2.parent_item_id = (item as IOrderProductItem).Id.ToString();
+                        item2.quantity = modifier.Amount.ToString("#.##").Replace(",", ".");
+
+
+                        item2.price_per_unit = modifier_price.ToString("#.##").Replace(",", ".");
+                        item2.price_for_customer = modifierprice_for_customer.ToString("#.##").Replace(",", ".");
+                        item2.price_without_discount = modifierprice_without_discount.ToString("#.##").Replace(",", ".");
+                        item2.vat_percent = modifiervat_percent.ToString("#.##").Replace(",", ".");
+                        item2.vat_amount = ((modifiervat_percent * modifierprice_for_customer) / (100 + modifiervat_percent)).ToString("#.##").Replace(",", ".");
+                        item2.discount_amount = (modifierprice_without_discount - modifierprice_for_customer).ToString("#.##").Replace(",", ".");
+                        item2.discount_percent = modifierprice_without_discount == 0 ? "0" : ((100 * (modifierprice_without_discount - modifierprice_for_customer)) / modifierprice_without_discount).ToString("#.##").Replace(",", ".");
+                        os.items.Add(item2);
+                    }
+
+
+                }
+                else if (item is IOrderCompoundItem)
+                {
+                    var cmpd_item = (item as IOrderCompoundItem);
+                    if (cmpd_item.PrimaryComponent != null)
+                    {
+                        decimal price_per_unit = cmpd_item.PrimaryComponent.Price;
+                        // Components use the combo's amount, not an amount of their own.
+                        decimal price_without_discount = cmpd_item.PrimaryComponent.Price * cmpd_item.Amount;
+                        // Combo components carry no result sum of their own here, so the customer
+                        // price equals the undiscounted price and their discount is always zero.
+                        decimal price_for_customer = price_without_discount;
+                        decimal vat_percent = cmpd_item.PrimaryComponent.TaxPercent ?? -1;
+                        os.items.Add(new OrderItem()
+                        {
+                            name = cmpd_item.PrimaryComponent.Product.Name,
+                            product_id = cmpd_item.PrimaryComponent.Product.Id.ToString(),
+                            item_id = cmpd_item.PrimaryComponent.Id.ToString(),
+                            quantity = cmpd_item.Amount.ToString("#.##").Replace(",", "."),
+                            price_per_unit = price_per_unit.ToString("#.##").Replace(",", "."),
+                            price_for_customer = price_for_customer.ToString("#.##").Replace(",", "."),
+                            price_without_discount = price_without_discount.ToString("#.##").Replace(",", "."),
+                            vat_percent = vat_percent.ToString("#.##").Replace(",", "."),
+                            vat_amount = ((vat_percent * price_for_customer) / (100 + vat_percent)).ToString("#.##").Replace(",", "."),
+                            discount_amount = (price_without_discount - price_for_customer).ToString("#.##").Replace(",", "."),
+                            discount_percent = (price_without_discount == 0 ? "0" : (((100 * (price_without_discount - price_for_customer)) / price_without_discount)).ToString("#.##").Replace(",", "."))
+                        });
+                        if (cmpd_item.PrimaryComponent.Modifiers.Count > 0)
+                        {
+                            foreach (var modifier in cmpd_item.PrimaryComponent.Modifiers)
+                            {
+                                decimal modifier_price = modifier.Price;
+                                decimal modifierprice_without_discount = modifier.Price * modifier.Amount;
+                                decimal modifierprice_for_customer = modifier.ResultSum;
+                                // Unlike every other branch, a missing tax percent on
+                                // primary-component modifiers becomes 0, not -1.
+                                decimal modifiervat_percent = modifier.TaxPercent ?? 0;
+
+                                os.items.Add(new OrderItem()
+                                {
+                                    name = modifier.Product.Name,
+                                    product_id = modifier.Product.Id.ToString(),
+                                    item_id = modifier.Id.ToString(),
+                                    parent_product_id = cmpd_item.PrimaryComponent.Product.Id.ToString(),
+                                    parent_item_id = cmpd_item.PrimaryComponent.Id.ToString(),
+                                    quantity = modifier.Amount.ToString("#.##").Replace(",", "."),
+                                    price_per_unit = modifier_price.ToString("#.##").Replace(",", "."),
+                                    price_for_customer = modifierprice_for_customer.ToString("#.##").Replace(",", "."),
+                                    price_without_discount = modifierprice_without_discount.ToString("#.##").Replace(",", "."),
+                                    vat_percent = modifiervat_percent.ToString("#.##").Replace(",", "."),
+                                    vat_amount = ((modifiervat_percent * modifierprice_for_customer) / (100 + modifiervat_percent)).ToString("#.##").Replace(",", "."),
+                                    discount_amount = (modifierprice_without_discount - modifierprice_for_customer).ToString("#.##").Replace(",", "."),
+                                    discount_percent = (modifierprice_without_discount == 0 ? "0" : ((100 * (modifierprice_without_discount - modifierprice_for_customer)) / modifierprice_without_discount).ToString("#.##").Replace(",", "."))
+                                });
+                            }
+                        }
+                    }
+                    if (cmpd_item.SecondaryComponent != null)
+                    {
+                        decimal price_per_unit = cmpd_item.SecondaryComponent.Price;
+                        decimal price_without_discount = cmpd_item.SecondaryComponent.Price * cmpd_item.Amount;
+                        decimal price_for_customer = price_without_discount;
+                        decimal vat_percent = cmpd_item.SecondaryComponent.TaxPercent ?? -1;
+
+                        os.items.Add(new OrderItem()
+                        {
+                            name = cmpd_item.SecondaryComponent.Product.Name,
+                            product_id = cmpd_item.SecondaryComponent.Product.Id.ToString(),
+                            item_id = cmpd_item.SecondaryComponent.Id.ToString(),
+                            quantity = cmpd_item.Amount.ToString("#.##").Replace(",", "."),
+                            price_per_unit = price_per_unit.ToString("#.##").Replace(",", "."),
+                            price_for_customer = price_for_customer.ToString("#.##").Replace(",", "."),
+                            price_without_discount = price_without_discount.ToString("#.##").Replace(",", "."),
+                            vat_percent = vat_percent.ToString("#.##").Replace(",", "."),
+                            vat_amount = ((vat_percent * price_for_customer) / (100 + vat_percent)).ToString("#.##").Replace(",", "."),
+                            discount_amount = (price_without_discount - price_for_customer).ToString("#.##").Replace(",", "."),
+                            discount_percent = (price_without_discount == 0 ? "0" : (((100 * (price_without_discount - price_for_customer)) / price_without_discount)).ToString("#.##").Replace(",", ".")),
+
+                        });
+
+                        if (cmpd_item.SecondaryComponent.Modifiers.Count > 0)
+                        {
+                            foreach (var modifier in cmpd_item.SecondaryComponent.Modifiers)
+                            {
+                                decimal modifier_price = modifier.Price;
+                                decimal modifierprice_without_discount = modifier.Price * modifier.Amount;
+                                decimal modifierprice_for_customer = modifier.ResultSum;
+                                decimal modifiervat_percent = modifier.TaxPercent ?? -1;
+
+
+                                os.items.Add(new OrderItem()
+                                {
+                                    name = modifier.Product.Name,
+                                    product_id = modifier.Product.Id.ToString(),
+                                    item_id = modifier.Id.ToString(),
+                                    parent_product_id = cmpd_item.SecondaryComponent.Product.Id.ToString(),
+                                    parent_item_id = cmpd_item.SecondaryComponent.Id.ToString(),
+                                    quantity = modifier.Amount.ToString("#.##").Replace(",", "."),
+                                    price_per_unit = modifier_price.ToString("#.##").Replace(",", "."),
+                                    price_for_customer = modifierprice_for_customer.ToString("#.##").Replace(",", "."),
+                                    price_without_discount = modifierprice_without_discount.ToString("#.##").Replace(",", "."),
+                                    vat_percent = modifiervat_percent.ToString("#.##").Replace(",", "."),
+                                    vat_amount = ((modifiervat_percent * modifierprice_for_customer) / (100 + modifiervat_percent)).ToString("#.##").Replace(",", "."),
+                                    discount_amount = (modifierprice_without_discount - modifierprice_for_customer).ToString("#.##").Replace(",", "."),
+                                    discount_percent = ((modifierprice_without_discount - modifierprice_for_customer) == 0 ? "0" : ((100 * (modifierprice_without_discount - modifierprice_for_customer)) / modifierprice_without_discount).ToString("#.##").Replace(",", "."))
+                                });
+                            }
+                        }
+                    }
+                    foreach (var modifier in cmpd_item.CommonModifiers)
+                    {
+                        decimal price_per_unit = modifier.Price;
+                        decimal price_without_discount = modifier.Price * modifier.Amount;
+                        decimal price_for_customer = modifier.ResultSum;
+                        decimal vat_percent = modifier.TaxPercent ?? -1;
+
+                        os.items.Add(new OrderItem()
+                        {
+                            product_id = modifier.Product.Id.ToString(),
+                            item_id = modifier.Id.ToString(),
+                            parent_product_id = cmpd_item.Id.ToString(),
+                            quantity = modifier.Amount.ToString("#.##").Replace(",", "."),
+                            price_per_unit = price_per_unit.ToString("#.##").Replace(",", "."),
+                            price_for_customer = price_for_customer.ToString("#.##").Replace(",", "."),
+                            price_without_discount = price_without_discount.ToString("#.##").Replace(",", "."),
+                            vat_percent = vat_percent.ToString("#.##").Replace(",", "."),
+                            vat_amount = ((vat_percent * price_for_customer) / (100 + vat_percent)).ToString("#.##").Replace(",", "."),
+                            discount_amount = (price_without_discount - price_for_customer).ToString("#.##").Replace(",", "."),
+                            discount_percent = price_without_discount - price_for_customer == 0 ? "0" : (((100 * (price_without_discount - price_for_customer)) / price_without_discount)).ToString("#.##").Replace(",", ".")
+                        });
+                    }
+                }
+                else
+                {
+                    // Item kinds other than products and combos are only logged and are not sent.
+                    PluginContext.Log.Info(item.Id.ToString() + " " + item.GetType().FullName.ToString());
+                }
+            }
+            // Any field that formatted to an empty string (a zero value under "#.##") is replaced
+            // with an explicit value. The missing VAT percent becomes "-1", matching the fallback
+            // above.
+            foreach (var i in os.items)
+            {
+                if (string.IsNullOrEmpty(i.vat_percent)) i.vat_percent = "-1";
+                if (string.IsNullOrEmpty(i.vat_amount)) i.vat_amount = "0";
+                if (string.IsNullOrEmpty(i.discount_percent)) i.discount_percent = "0";
+                if (string.IsNullOrEmpty(i.discount_amount)) i.discount_amount = "0";
+                if (string.IsNullOrEmpty(i.price_per_unit)) i.price_per_unit = "0";
+                if (string.IsNullOrEmpty(i.price_for_customer)) i.price_for_customer = "0";
+                if (string.IsNullOrEmpty(i.price_without_discount)) i.price_without_discount = "0";
+            }
+
+            return os;
+        }
+    }
+}
