@@ -59,7 +59,8 @@ namespace PaymentService
             }) { IsBackground = true }.Start();
         }
 
-        public void Stop() => listener.Close();
+        /// <summary>Stops answering until Start is called again; the orders are kept.</summary>
+        public void Stop() => listener.Stop();
 
         /// <summary>The current status of a QR order, or null when there is none.</summary>
         public string StatusOf(string orderId)
@@ -86,10 +87,17 @@ namespace PaymentService
             }
             Console.WriteLine($"{request.HttpMethod} {request.Url.PathAndQuery}: {code} {did}");
             var body = Encoding.UTF8.GetBytes(answer?.ToJsonString() ?? did);
-            context.Response.StatusCode = code;
-            context.Response.ContentType = answer == null ? "text/plain; charset=utf-8" : "application/json; charset=utf-8";
-            context.Response.OutputStream.Write(body, 0, body.Length);
-            context.Response.Close();
+            try
+            {
+                context.Response.StatusCode = code;
+                context.Response.ContentType = answer == null ? "text/plain; charset=utf-8" : "application/json; charset=utf-8";
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }
+            catch (Exception e)
+            {
+                Console.WriteLine($"{request.HttpMethod} {request.Url.PathAndQuery}: answer not sent: {e.Message}");
+            }
         }
 
         private (int, string, JsonNode) Route(HttpListenerRequest request, string path)
