@@ -419,14 +419,16 @@ namespace Resto.Front.Api.YandexPaymentPlugin
             if (value.Status == V5.Data.Orders.OrderStatus.Deleted)
             {
                 PluginContext.Log.Info($"Order {value.Id} deleted");
-                // The cancelled state is stored first with processed false so the state timer
-                // still resends it if the call below fails.
+                // The service's order id is read before the record is marked, since GetData skips
+                // cancelled records. The cancelled state is stored with processed false so the
+                // state timer still resends it if the call below fails.
+                var order_id = Storage.GetData(value.Id)?.response.order_id;
                 Storage.SetState(value.Id, OrderStatusEnum.CANCELED, null, false);
                 var r = Yandex.SetState(new OrderStatusSubmission()
                     {
                         status = OrderStatusEnum.CANCELED.ToString()
                     },
-                    Storage.GetData(value.Id)?.response.order_id, false);
+                    order_id, false);
                 Storage.SetState(value.Id, OrderStatusEnum.CANCELED, null, r);
 
                 Storage.Save();
