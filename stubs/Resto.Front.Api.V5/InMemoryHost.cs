@@ -22,7 +22,6 @@ namespace Resto.Front.Api.V5.InMemory
     {
         public PaymentType Type { get; set; }
         public decimal Sum { get; set; }
-        public bool IsProcessed { get; set; }
         IPaymentType IPaymentItem.Type => Type;
     }
 
@@ -235,7 +234,7 @@ namespace Resto.Front.Api.V5.InMemory
             public void AddExternalPaymentItem(decimal sum, bool isProcessed, object additionalData, IPaymentType paymentType, IOrder order)
             {
                 var type = new PaymentType { Id = paymentType.Id, Name = paymentType.Name };
-                Changes.Add(() => ((Order)order).Payments.Add(new PaymentItem { Type = type, Sum = sum, IsProcessed = isProcessed }));
+                Changes.Add(() => ((Order)order).Payments.Add(new PaymentItem { Type = type, Sum = sum }));
             }
 
             public void ChangePaymentItemSum(decimal sum, decimal? minSum, decimal? maxSum, IPaymentItem paymentItem, IOrder order) =>

@@ -11,6 +11,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PaymentService;
+using Resto.Front.Api.V5.Data.Cheques;
 using Resto.Front.Api.V5.InMemory;
 using Resto.Front.Api.YandexPaymentPlugin.Properties;
 using Xunit;
@@ -67,7 +68,12 @@ namespace Resto.Front.Api.YandexPaymentPlugin.Tests
             return order;
         }
 
-        private string Bill(Order order) => new Uri(host.PrintBillCheque(order).AfterHeader.Element("qrcode").Value).Segments.Last();
+        private static string ServiceOrderId(BillCheque cheque) => new Uri(cheque.AfterHeader.Element("qrcode").Value).Segments.Last();
+
+        private string Bill(Order order) => ServiceOrderId(host.PrintBillCheque(order));
+
+        /// <summary>The guest opens the QR order's deeplink.</summary>
+        private static Task Pay(string id) => new HttpClient().GetStringAsync(new Uri(new Uri(Settings.Default.server), "pay/" + id));
 
         private void AddQrPayment(Order order) => order.Payments.Add(new PaymentItem { Type = host.PaymentTypes[0], Sum = order.ResultSum });
 
@@ -86,7 +92,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin.Tests
             var id = Bill(order);
             File.Delete(DataJson);
             plugin.Dispose();
-            await new HttpClient().GetStringAsync(new Uri(new Uri(Settings.Default.server), "pay/" + id));
+            await Pay(id);
             Thread.Sleep(2500);
 
             Assert.Empty(order.Payments);
@@ -103,7 +109,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin.Tests
             Start();
 
             var cheque = host.PrintBillCheque(order);
-            var id = new Uri(cheque.AfterHeader.Element("qrcode").Value).Segments.Last();
+            var id = ServiceOrderId(cheque);
             Assert.Equal(new[] { "Заказ №1", "К оплате 100 RUB" }, cheque.AfterHeader.Elements("left").Select(e => e.Value));
             Assert.Equal("PENDING", service.StatusOf(id));
             var record = Assert.Single(JsonConvert.DeserializeObject<List<YandexData>>(File.ReadAllText(DataJson)));
@@ -129,7 +135,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin.Tests
         {
             var order = NewOrder(1);
             Start();
-            await new HttpClient().GetStringAsync(host.PrintBillCheque(order).AfterHeader.Element("qrcode").Value);
+            await Pay(Bill(order));
 
             Assert.True(WaitFor(() => order.Payments.Count > 0));
             Thread.Sleep(3000);
