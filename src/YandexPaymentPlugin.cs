@@ -306,7 +306,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                 }
 
 
-                operations.SubmitChanges(operations.AuthenticateByPin("12344321"), session);
+                operations.SubmitChanges(operations.AuthenticateByPin(Settings.Default.pin), session);
 
                 return;
             }
@@ -318,7 +318,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                 PluginContext.Log.InfoFormat("add type {0}", type.Name);
 
                 session.AddExternalPaymentItem(sum, true, null, type, order);
-                operations.SubmitChanges(operations.AuthenticateByPin("12344321"), session);
+                operations.SubmitChanges(operations.AuthenticateByPin(Settings.Default.pin), session);
             }
         }
 
