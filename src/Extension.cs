@@ -130,9 +130,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                                 decimal modifier_price = modifier.Price;
                                 decimal modifierprice_without_discount = modifier.Price * modifier.Amount;
                                 decimal modifierprice_for_customer = modifier.ResultSum;
-                                // Unlike every other branch, a missing tax percent on
-                                // primary-component modifiers becomes 0, not -1.
-                                decimal modifiervat_percent = modifier.TaxPercent ?? 0;
+                                decimal modifiervat_percent = modifier.TaxPercent ?? -1;
 
                                 os.items.Add(new OrderItem()
                                 {
@@ -235,11 +233,11 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                 }
             }
             // Any field that formatted to an empty string (a zero value under "#.##") is replaced
-            // with an explicit value. The missing VAT percent becomes "-1", matching the fallback
-            // above.
+            // with an explicit value. A missing VAT percent is already "-1" from the fallback above,
+            // so an empty one is a true zero rate.
             foreach (var i in os.items)
             {
-                if (string.IsNullOrEmpty(i.vat_percent)) i.vat_percent = "-1";
+                if (string.IsNullOrEmpty(i.vat_percent)) i.vat_percent = "0";
                 if (string.IsNullOrEmpty(i.vat_amount)) i.vat_amount = "0";
                 if (string.IsNullOrEmpty(i.discount_percent)) i.discount_percent = "0";
                 if (string.IsNullOrEmpty(i.discount_amount)) i.discount_amount = "0";

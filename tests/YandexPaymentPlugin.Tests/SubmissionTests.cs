@@ -30,7 +30,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin.Tests
                     Product = new Product { Name = "Кола" }, Price = 30,
                     Modifiers = { new Modifier { Product = new Product { Name = "Лёд" }, Price = 1, ResultSum = 1, TaxPercent = 20 } }
                 },
-                CommonModifiers = { new Modifier { Product = new Product { Name = "Пакет" }, Price = 3, ResultSum = 3 } }
+                CommonModifiers = { new Modifier { Product = new Product { Name = "Пакет" }, Price = 3, ResultSum = 3, TaxPercent = 0 } }
             };
             var order = new Order { Number = 7, FullSum = 450, ResultSum = 440, Products = { soup, deleted }, Compounds = { combo } };
 
@@ -48,7 +48,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin.Tests
             Assert.Equal(("2", "200", "200", "0", "10", "18.18"),
                 (primary.quantity, primary.price_without_discount, primary.price_for_customer, primary.discount_amount, primary.vat_percent, primary.vat_amount));
             Assert.Equal(combo.PrimaryComponent.Id.ToString(), submission.items[3].parent_item_id);
-            Assert.Equal(("-1", "-1"), (submission.items[4].vat_percent, submission.items[6].vat_percent));
+            Assert.Equal(("-1", "-1", "0"), (submission.items[3].vat_percent, submission.items[4].vat_percent, submission.items[6].vat_percent));
             Assert.Equal(combo.SecondaryComponent.Id.ToString(), submission.items[5].parent_item_id);
             Assert.Equal(combo.Id.ToString(), submission.items[6].parent_product_id);
         }
