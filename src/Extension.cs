@@ -212,9 +212,10 @@ namespace Resto.Front.Api.YandexPaymentPlugin
 
                         os.items.Add(new OrderItem()
                         {
+                            name = modifier.Product.Name,
                             product_id = modifier.Product.Id.ToString(),
                             item_id = modifier.Id.ToString(),
-                            parent_product_id = cmpd_item.Id.ToString(),
+                            parent_item_id = cmpd_item.Id.ToString(),
                             quantity = modifier.Amount.ToString("#.##").Replace(",", "."),
                             price_per_unit = price_per_unit.ToString("#.##").Replace(",", "."),
                             price_for_customer = price_for_customer.ToString("#.##").Replace(",", "."),

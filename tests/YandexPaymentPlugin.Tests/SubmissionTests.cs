@@ -37,7 +37,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin.Tests
             var submission = order.ToOrderSubmmission();
 
             Assert.Equal(("7", "440", "10", "RUB"), (submission.restaurant_order_id, submission.total_price, submission.discount, submission.currency));
-            Assert.Equal(new[] { "Суп", "Сметана", "Бургер", "Сыр", "Кола", "Лёд", null }, submission.items.Select(i => i.name));
+            Assert.Equal(new[] { "Суп", "Сметана", "Бургер", "Сыр", "Кола", "Лёд", "Пакет" }, submission.items.Select(i => i.name));
             var line = submission.items[0];
             Assert.Equal(("2", "50", "100", "90", "10", "10", "-1"),
                 (line.quantity, line.price_per_unit, line.price_without_discount, line.price_for_customer, line.discount_amount, line.discount_percent, line.vat_percent));
@@ -50,7 +50,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin.Tests
             Assert.Equal(combo.PrimaryComponent.Id.ToString(), submission.items[3].parent_item_id);
             Assert.Equal(("-1", "-1", "0"), (submission.items[3].vat_percent, submission.items[4].vat_percent, submission.items[6].vat_percent));
             Assert.Equal(combo.SecondaryComponent.Id.ToString(), submission.items[5].parent_item_id);
-            Assert.Equal(combo.Id.ToString(), submission.items[6].parent_product_id);
+            Assert.Equal(combo.Id.ToString(), submission.items[6].parent_item_id);
         }
     }
 }
