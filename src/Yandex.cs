@@ -102,6 +102,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                         var we = ex as WebException;
                         if (we.Response is HttpWebResponse && (we.Response as HttpWebResponse).StatusCode == HttpStatusCode.InternalServerError)
                         {
+                            we.Response.Close();
                             Thread.Sleep(500);
                             continue;
                         }
