@@ -21,12 +21,14 @@ namespace Resto.Front.Api.YandexPaymentPlugin
             var os = new OrderSubmission();
             os.currency = Settings.Default.currency;
             // "#.##" prints zero as an empty string and drops trailing zeros, so a zero discount
-            // is replaced with "0" below; the Replace turns a comma decimal separator from the
-            // current culture into a dot.
+            // or total is replaced with "0" below; the Replace turns a comma decimal separator
+            // from the current culture into a dot.
             os.discount = (order.FullSum - order.ResultSum).ToString("#.##").Replace(",", ".");
             if (string.IsNullOrEmpty(os.discount))
                 os.discount = "0";
             os.total_price = order.ResultSum.ToString("#.##").Replace(",", ".");
+            if (string.IsNullOrEmpty(os.total_price))
+                os.total_price = "0";
             os.restaurant_order_id = order.Number.ToString();
             os.items = new List<OrderItem>();
             foreach (var item in order.Items)
