@@ -236,8 +236,8 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                 }
             }
             // Any field that formatted to an empty string (a zero value under "#.##") is replaced
-            // with an explicit value. A missing VAT percent is already "-1" from the fallback above,
-            // so an empty one is a true zero rate.
+            // with an explicit value. A missing VAT percent is already "-1" from the fallback
+            // above, so an empty one is a true zero rate.
             foreach (var i in os.items)
             {
                 if (string.IsNullOrEmpty(i.vat_percent)) i.vat_percent = "0";
