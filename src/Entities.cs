@@ -37,7 +37,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
         public String parent_item_id { get; set; }
     }
 
-    public class OrdedStatusesResponse
+    public class OrderStatusesResponse
     {
         public List<OrderStatus> order_statuses { get; set; }
         /// <summary>

@@ -74,7 +74,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
             return data.Where((a) => a.status == status).ToList();
         }
 
-        internal static void RemoveAllata()
+        internal static void RemoveAllData()
         {
             data = new List<YandexData>();
         }

@@ -35,7 +35,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
             return response.ToObject<OrderResponse>();
         }
 
-        public static OrdedStatusesResponse GetStates(List<string> orders)
+        public static OrderStatusesResponse GetStates(List<string> orders)
         {
             var response = Send("/external/v1/orders/status/list", new OrderStatusesRequest() { order_ids = orders }, 1);
             if (response == null || response.ToObject<ErrorResponse>() != null && !string.IsNullOrEmpty(response.ToObject<ErrorResponse>().code))
@@ -43,7 +43,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                 PluginContext.Operations.AddWarningMessage(response?.ToObject<ErrorResponse>()?.message ?? "Неизвестная ошибка", "Yandex");
                 return null;
             }
-            return response.ToObject<OrdedStatusesResponse>();
+            return response.ToObject<OrderStatusesResponse>();
 
         }
 

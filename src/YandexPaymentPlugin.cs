@@ -50,7 +50,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
             this.subscriptions.Push(PluginContext.Notifications.SubscribeOnCafeSessionOpening((a, b) =>
                 {
                     // Entries from a previous cafe session are dropped when a new one opens.
-                    Storage.RemoveAllata();
+                    Storage.RemoveAllData();
                     Storage.Save();
                 }
             ));

@@ -45,7 +45,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin.Tests
             host = new InMemoryHost(Path.Combine(Path.GetTempPath(), "YandexPaymentPluginTests", Guid.NewGuid().ToString("N")));
             host.PaymentTypes.Add(new PaymentType { Name = QrType });
             host.Install();
-            Storage.RemoveAllata();
+            Storage.RemoveAllData();
         }
 
         public void Dispose()
