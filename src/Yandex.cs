@@ -81,7 +81,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                     var data = JsonConvert.SerializeObject(request);
                     PluginContext.Log.Info(data + "\r\nIdempotency: " + idempotency);
 
-                    var client = new MyWebClient();
+                    var client = new TimeoutWebClient();
                     client.Encoding = Encoding.UTF8;
                     client.Headers.Add("X-YaTaxi-Api-Key", Settings.Default.api_key);
                     if (idempotency != null)
@@ -143,7 +143,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
         }
     }
 
-    public class MyWebClient : WebClient
+    public class TimeoutWebClient : WebClient
     {
         protected override WebRequest GetWebRequest(Uri uri)
         {
