@@ -217,8 +217,8 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                     {
                         // A null match here throws on orderId, which the outer catch logs, so
                         // later statuses in the same response are skipped for this pass.
-                        var order_id = orders.FirstOrDefault(a => a.response.order_id == state.order_id);
-                        var order = PluginContext.Operations.GetOrderById(order_id.orderId);
+                        var data = orders.FirstOrDefault(a => a.response.order_id == state.order_id);
+                        var order = PluginContext.Operations.GetOrderById(data.orderId);
                         // Only logged; the following block still dereferences order, so a missing
                         // order falls into the inner catch and shows the lock warning.
                         if (order == null)
@@ -264,8 +264,8 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                         // LastOrDefault picks the newest stored entry when a service order id
                         // appears more than once; a null result throws and ends the whole pass,
                         // including the timer reschedule below.
-                        var order = orders.LastOrDefault(a => a.response.order_id == state.order_id);
-                        order.status = state.status;
+                        var data = orders.LastOrDefault(a => a.response.order_id == state.order_id);
+                        data.status = state.status;
                         Storage.Save();
                     }
                 }
