@@ -39,69 +39,68 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                 {
                     continue;
                 }
-                if (item is IOrderProductItem)
+                if (item is IOrderProductItem product_item)
                 {
-                    var item1 = new OrderItem();
-                    item1.product_id = (item as IOrderProductItem).Product.Id.ToString();
-                    item1.item_id = (item as IOrderProductItem).Id.ToString();
-                    item1.name = (item as IOrderProductItem).Product.Name;
-                    item1.quantity = (item as IOrderProductItem).Amount.ToString("#.##").Replace(",", ".");
-                    decimal price_per_unit = (item as IOrderProductItem).Price;
-                    decimal price_without_discount = (item as IOrderProductItem).Price * (item as IOrderProductItem).Amount;
-                    decimal price_for_customer = (item as IOrderProductItem).ResultSum;
+                    var product_entry = new OrderItem();
+                    product_entry.product_id = product_item.Product.Id.ToString();
+                    product_entry.item_id = product_item.Id.ToString();
+                    product_entry.name = product_item.Product.Name;
+                    product_entry.quantity = product_item.Amount.ToString("#.##").Replace(",", ".");
+                    decimal price_per_unit = product_item.Price;
+                    decimal price_without_discount = product_item.Price * product_item.Amount;
+                    decimal price_for_customer = product_item.ResultSum;
                     // A null tax percent is sent as -1 rather than being omitted.
-                    decimal vat_percent = (item as IOrderProductItem).TaxPercent ?? -1;
+                    decimal vat_percent = product_item.TaxPercent ?? -1;
 
-                    item1.price_per_unit = price_per_unit.ToString("#.##").Replace(",", ".");
-                    item1.price_for_customer = price_for_customer.ToString("#.##").Replace(",", ".");
-                    item1.price_without_discount = price_without_discount.ToString("#.##").Replace(",", ".");
-                    item1.vat_percent = vat_percent.ToString("#.##").Replace(",", ".");
+                    product_entry.price_per_unit = price_per_unit.ToString("#.##").Replace(",", ".");
+                    product_entry.price_for_customer = price_for_customer.ToString("#.##").Replace(",", ".");
+                    product_entry.price_without_discount = price_without_discount.ToString("#.##").Replace(",", ".");
+                    product_entry.vat_percent = vat_percent.ToString("#.##").Replace(",", ".");
                     // VAT is taken as included in the customer price: amount = percent * price /
                     // (100 + percent). For example, 20 percent on 120.00 gives 20. When the
                     // percent is missing, -1 is used, which gives a small negative amount rather
                     // than zero.
-                    item1.vat_amount = ((vat_percent * price_for_customer) / (100 + vat_percent)).ToString("#.##").Replace(",", ".");
+                    product_entry.vat_amount = ((vat_percent * price_for_customer) / (100 + vat_percent)).ToString("#.##").Replace(",", ".");
                     // Discount amount is the list price times amount minus the result sum. For
                     // example, 2 x 50 with a result sum of 90 gives a discount of 10 and 10
                     // percent.
-                    item1.discount_amount = (price_without_discount - price_for_customer).ToString("#.##").Replace(",", ".");
+                    product_entry.discount_amount = (price_without_discount - price_for_customer).ToString("#.##").Replace(",", ".");
                     // The zero check avoids dividing by zero for free items.
                     if (price_without_discount != 0)
-                        item1.discount_percent = (((100 * (price_without_discount - price_for_customer)) / price_without_discount)).ToString("#.##").Replace(",", "."); else
-                        item1.discount_percent = "0";
+                        product_entry.discount_percent = (((100 * (price_without_discount - price_for_customer)) / price_without_discount)).ToString("#.##").Replace(",", "."); else
+                        product_entry.discount_percent = "0";
 
-                    os.items.Add(item1);
-                    foreach (var modifier in (item as IOrderProductItem).AssignedModifiers)
+                    os.items.Add(product_entry);
+                    foreach (var modifier in product_item.AssignedModifiers)
                     {
                         decimal modifier_price = modifier.Price;
-                        decimal modifierprice_without_discount = modifier.Price * modifier.Amount;
-                        decimal modifierprice_for_customer = modifier.ResultSum;
-                        decimal modifiervat_percent = modifier.TaxPercent ?? -1;
+                        decimal modifier_price_without_discount = modifier.Price * modifier.Amount;
+                        decimal modifier_price_for_customer = modifier.ResultSum;
+                        decimal modifier_vat_percent = modifier.TaxPercent ?? -1;
 
-                        var item2 = new OrderItem();
-                        item2.name = modifier.Product.Name;
-                        item2.product_id = modifier.Product.Id.ToString();
-                        item2.item_id = modifier.Id.ToString();
-                        item2.parent_product_id = (item as IOrderProductItem).Product.Id.ToString();
-                        item2.parent_item_id = (item as IOrderProductItem).Id.ToString();
-                        item2.quantity = modifier.Amount.ToString("#.##").Replace(",", ".");
+                        var modifier_entry = new OrderItem();
+                        modifier_entry.name = modifier.Product.Name;
+                        modifier_entry.product_id = modifier.Product.Id.ToString();
+                        modifier_entry.item_id = modifier.Id.ToString();
+                        modifier_entry.parent_product_id = product_item.Product.Id.ToString();
+                        modifier_entry.parent_item_id = product_item.Id.ToString();
+                        modifier_entry.quantity = modifier.Amount.ToString("#.##").Replace(",", ".");
 
 
-                        item2.price_per_unit = modifier_price.ToString("#.##").Replace(",", ".");
-                        item2.price_for_customer = modifierprice_for_customer.ToString("#.##").Replace(",", ".");
-                        item2.price_without_discount = modifierprice_without_discount.ToString("#.##").Replace(",", ".");
-                        item2.vat_percent = modifiervat_percent.ToString("#.##").Replace(",", ".");
-                        item2.vat_amount = ((modifiervat_percent * modifierprice_for_customer) / (100 + modifiervat_percent)).ToString("#.##").Replace(",", ".");
-                        item2.discount_amount = (modifierprice_without_discount - modifierprice_for_customer).ToString("#.##").Replace(",", ".");
-                        item2.discount_percent = modifierprice_without_discount == 0 ? "0" : ((100 * (modifierprice_without_discount - modifierprice_for_customer)) / modifierprice_without_discount).ToString("#.##").Replace(",", ".");
-                        os.items.Add(item2);
+                        modifier_entry.price_per_unit = modifier_price.ToString("#.##").Replace(",", ".");
+                        modifier_entry.price_for_customer = modifier_price_for_customer.ToString("#.##").Replace(",", ".");
+                        modifier_entry.price_without_discount = modifier_price_without_discount.ToString("#.##").Replace(",", ".");
+                        modifier_entry.vat_percent = modifier_vat_percent.ToString("#.##").Replace(",", ".");
+                        modifier_entry.vat_amount = ((modifier_vat_percent * modifier_price_for_customer) / (100 + modifier_vat_percent)).ToString("#.##").Replace(",", ".");
+                        modifier_entry.discount_amount = (modifier_price_without_discount - modifier_price_for_customer).ToString("#.##").Replace(",", ".");
+                        modifier_entry.discount_percent = modifier_price_without_discount == 0 ? "0" : ((100 * (modifier_price_without_discount - modifier_price_for_customer)) / modifier_price_without_discount).ToString("#.##").Replace(",", ".");
+                        os.items.Add(modifier_entry);
                     }
 
 
                 }
-                else if (item is IOrderCompoundItem)
+                else if (item is IOrderCompoundItem cmpd_item)
                 {
-                    var cmpd_item = (item as IOrderCompoundItem);
                     if (cmpd_item.PrimaryComponent != null)
                     {
                         decimal price_per_unit = cmpd_item.PrimaryComponent.Price;
@@ -130,9 +129,9 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                             foreach (var modifier in cmpd_item.PrimaryComponent.Modifiers)
                             {
                                 decimal modifier_price = modifier.Price;
-                                decimal modifierprice_without_discount = modifier.Price * modifier.Amount;
-                                decimal modifierprice_for_customer = modifier.ResultSum;
-                                decimal modifiervat_percent = modifier.TaxPercent ?? -1;
+                                decimal modifier_price_without_discount = modifier.Price * modifier.Amount;
+                                decimal modifier_price_for_customer = modifier.ResultSum;
+                                decimal modifier_vat_percent = modifier.TaxPercent ?? -1;
 
                                 os.items.Add(new OrderItem()
                                 {
@@ -143,12 +142,12 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                                     parent_item_id = cmpd_item.PrimaryComponent.Id.ToString(),
                                     quantity = modifier.Amount.ToString("#.##").Replace(",", "."),
                                     price_per_unit = modifier_price.ToString("#.##").Replace(",", "."),
-                                    price_for_customer = modifierprice_for_customer.ToString("#.##").Replace(",", "."),
-                                    price_without_discount = modifierprice_without_discount.ToString("#.##").Replace(",", "."),
-                                    vat_percent = modifiervat_percent.ToString("#.##").Replace(",", "."),
-                                    vat_amount = ((modifiervat_percent * modifierprice_for_customer) / (100 + modifiervat_percent)).ToString("#.##").Replace(",", "."),
-                                    discount_amount = (modifierprice_without_discount - modifierprice_for_customer).ToString("#.##").Replace(",", "."),
-                                    discount_percent = (modifierprice_without_discount == 0 ? "0" : ((100 * (modifierprice_without_discount - modifierprice_for_customer)) / modifierprice_without_discount).ToString("#.##").Replace(",", "."))
+                                    price_for_customer = modifier_price_for_customer.ToString("#.##").Replace(",", "."),
+                                    price_without_discount = modifier_price_without_discount.ToString("#.##").Replace(",", "."),
+                                    vat_percent = modifier_vat_percent.ToString("#.##").Replace(",", "."),
+                                    vat_amount = ((modifier_vat_percent * modifier_price_for_customer) / (100 + modifier_vat_percent)).ToString("#.##").Replace(",", "."),
+                                    discount_amount = (modifier_price_without_discount - modifier_price_for_customer).ToString("#.##").Replace(",", "."),
+                                    discount_percent = (modifier_price_without_discount == 0 ? "0" : ((100 * (modifier_price_without_discount - modifier_price_for_customer)) / modifier_price_without_discount).ToString("#.##").Replace(",", "."))
                                 });
                             }
                         }
@@ -181,9 +180,9 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                             foreach (var modifier in cmpd_item.SecondaryComponent.Modifiers)
                             {
                                 decimal modifier_price = modifier.Price;
-                                decimal modifierprice_without_discount = modifier.Price * modifier.Amount;
-                                decimal modifierprice_for_customer = modifier.ResultSum;
-                                decimal modifiervat_percent = modifier.TaxPercent ?? -1;
+                                decimal modifier_price_without_discount = modifier.Price * modifier.Amount;
+                                decimal modifier_price_for_customer = modifier.ResultSum;
+                                decimal modifier_vat_percent = modifier.TaxPercent ?? -1;
 
 
                                 os.items.Add(new OrderItem()
@@ -195,12 +194,12 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                                     parent_item_id = cmpd_item.SecondaryComponent.Id.ToString(),
                                     quantity = modifier.Amount.ToString("#.##").Replace(",", "."),
                                     price_per_unit = modifier_price.ToString("#.##").Replace(",", "."),
-                                    price_for_customer = modifierprice_for_customer.ToString("#.##").Replace(",", "."),
-                                    price_without_discount = modifierprice_without_discount.ToString("#.##").Replace(",", "."),
-                                    vat_percent = modifiervat_percent.ToString("#.##").Replace(",", "."),
-                                    vat_amount = ((modifiervat_percent * modifierprice_for_customer) / (100 + modifiervat_percent)).ToString("#.##").Replace(",", "."),
-                                    discount_amount = (modifierprice_without_discount - modifierprice_for_customer).ToString("#.##").Replace(",", "."),
-                                    discount_percent = ((modifierprice_without_discount - modifierprice_for_customer) == 0 ? "0" : ((100 * (modifierprice_without_discount - modifierprice_for_customer)) / modifierprice_without_discount).ToString("#.##").Replace(",", "."))
+                                    price_for_customer = modifier_price_for_customer.ToString("#.##").Replace(",", "."),
+                                    price_without_discount = modifier_price_without_discount.ToString("#.##").Replace(",", "."),
+                                    vat_percent = modifier_vat_percent.ToString("#.##").Replace(",", "."),
+                                    vat_amount = ((modifier_vat_percent * modifier_price_for_customer) / (100 + modifier_vat_percent)).ToString("#.##").Replace(",", "."),
+                                    discount_amount = (modifier_price_without_discount - modifier_price_for_customer).ToString("#.##").Replace(",", "."),
+                                    discount_percent = ((modifier_price_without_discount - modifier_price_for_customer) == 0 ? "0" : ((100 * (modifier_price_without_discount - modifier_price_for_customer)) / modifier_price_without_discount).ToString("#.##").Replace(",", "."))
                                 });
                             }
                         }
@@ -232,7 +231,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                 else
                 {
                     // Item kinds other than products and combos are only logged and are not sent.
-                    PluginContext.Log.Info(item.Id.ToString() + " " + item.GetType().FullName.ToString());
+                    PluginContext.Log.Info(item.Id.ToString() + " " + item.GetType().FullName);
                 }
             }
             // Any field that formatted to an empty string (a zero value under "#.##") is replaced
