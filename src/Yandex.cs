@@ -54,7 +54,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
             // With retry on, the request gets up to 30 attempts instead of 1.
             var response = Send("/external/v1/order/status?order_id=" + orderId, order, retry ? 30 : 1, "PUT");
             if (response == null) return false;
-            if (response?.ToObject<ErrorResponse>() != null && !string.IsNullOrEmpty(response?.ToObject<ErrorResponse>().code))
+            if (response.ToObject<ErrorResponse>() != null && !string.IsNullOrEmpty(response.ToObject<ErrorResponse>().code))
             {
                 PluginContext.Log.Info(response.ToObject<ErrorResponse>().code);
                 PluginContext.Operations.AddWarningMessage(response.ToObject<ErrorResponse>()?.message ?? "Неизвестная ошибка", "Yandex");
@@ -97,16 +97,15 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                 {
                     PluginContext.Log.Error(ex.ToString());
                     retries -= 1;
-                    if (ex is WebException)
+                    if (ex is WebException we)
                     {
-                        var we = ex as WebException;
-                        if (we.Response is HttpWebResponse && (we.Response as HttpWebResponse).StatusCode == HttpStatusCode.InternalServerError)
+                        if (we.Response is HttpWebResponse httpResponse && httpResponse.StatusCode == HttpStatusCode.InternalServerError)
                         {
                             we.Response.Close();
                             Thread.Sleep(500);
                             continue;
                         }
-                        else if (we?.Response != null)
+                        else if (we.Response != null)
                         {
                             // Error bodies from non-500 responses end the loop without further
                             // retries, so the caller sees the error code.
@@ -117,7 +116,6 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                                 {
                                     var result = strReader.ReadToEnd();
                                     PluginContext.Log.Info(result);
-                                    var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(result);
                                     response = JObject.Parse(result);
                                     break;
                                 }
