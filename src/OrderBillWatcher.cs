@@ -1,12 +1,9 @@
 using System;
 using Resto.Front.Api.V5;
 using Resto.Front.Api.V5.Data.Orders;
-using Resto.Front.Api.YandexPaymentPlugin;
 
 namespace Resto.Front.Api.YandexPaymentPlugin
 {
-    using V5.Data.Orders;
-
     public class OrderBillWatcher: IObserver<IOrder>
     {
         public void OnCompleted()
@@ -35,7 +32,7 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                 {
                     status = OrderStatusEnum.CANCELED.ToString(),
                 },
-                data?.response.order_id, false);
+                data.response.order_id, false);
             data.status = OrderStatusEnum.CANCELED;
             data.processed = r;
                 

@@ -58,9 +58,9 @@ namespace Resto.Front.Api.YandexPaymentPlugin
             this.subscriptions.Push(PluginContext.Notifications.OrderBillCancelled.Subscribe(new OrderBillWatcher()));
 
             this.timer = new Timer(timer_callback, null,
-                TimeSpan.FromSeconds(0), Settings.Default.interval);
+                TimeSpan.Zero, Settings.Default.interval);
             this.state_timer = new Timer(state_callback, null,
-                TimeSpan.FromSeconds(0), Settings.Default.interval);
+                TimeSpan.Zero, Settings.Default.interval);
 
             subscriptions.Push(PluginContext.Notifications.SubscribeOnNavigatingToPaymentScreen(PaymentScreen));
 
@@ -127,9 +127,9 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                     {
                         status = status.ToString()
                     },
-                    data?.response.order_id, false);
+                    data.response.order_id, false);
 
-                PluginContext.Log.Info($"{orderId} - {r.ToString()}");
+                PluginContext.Log.Info($"{orderId} - {r}");
 
                 data.status = status;
                 // The result of the call is kept so the state timer resends when it failed.
@@ -347,9 +347,8 @@ namespace Resto.Front.Api.YandexPaymentPlugin
                         return null;
                     }
                 }
-                string idempotency = null;
                 var response = Yandex.GenerateQr(order.ToOrderSubmmission(), orderId,
-                        out idempotency);
+                        out var idempotency);
                 if (response != null)
                 {
                     XElement doc = new XElement("doc");
